@@ -99,5 +99,15 @@ namespace pelsaTia.Host.Core
         {
             DoExitWindows(EWX_LOGOFF, 0);
         }
+
+        public static void ExitWindowsRestart()
+        {
+            DoExitWindows(EWX_REBOOT, 0);
+        }
+
+        public static void ExitWindowsShutdown()
+        {
+            DoExitWindows(EWX_SHUTDOWN | EWX_POWEROFF, 0);
+        }
     }
 }

@@ -248,7 +248,7 @@ namespace pelsaTia.Client.Core
                     var package = new UdpPackage();
                     package.Deserialize(result.Buffer, 0, result.Buffer.Length);
 
-                    if (package.Type == PackageType.ServerDiscovery)
+                    if (package.Type == PackageType.Broadcast)
                     {
                         // Payload form is "host:port|name". The name part is optional and becomes
                         // empty when absent.

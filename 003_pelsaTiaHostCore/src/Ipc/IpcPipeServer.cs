@@ -48,7 +48,7 @@ namespace pelsaTia.Host.Core.Ipc
             catch
             {
                 Thread.Sleep(500);
-                AcceptNext();
+                ThreadPool.QueueUserWorkItem(_ => AcceptNext());
             }
         }
 
