@@ -1,6 +1,4 @@
-using GalaSoft.MvvmLight;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
@@ -11,7 +9,7 @@ namespace pelsaTia.Client.Core
     /// 网络线程写入最新一帧（LatestJpeg/HasLatestFrame/FrameCount 用 Interlocked 交接），
     /// UI 线程的渲染循环取走并画到 ScreenBitmap。
     /// </summary>
-    public class ScreenSession : ObservableObject
+    public class ScreenSession : HostState
     {
         private uint _peerId;
         public uint PeerId { get => _peerId; set => Set(ref _peerId, value); }
@@ -21,16 +19,6 @@ namespace pelsaTia.Client.Core
 
         private string _ipAddress;
         public string IpAddress { get => _ipAddress; set => Set(ref _ipAddress, value); }
-
-        private string _remark;
-        public string Remark { get => _remark; set => Set(ref _remark, value); }
-
-        private bool _isOnline;
-        /// <summary>上线后结束"开机中"状态</summary>
-        public bool IsOnline { get => _isOnline; set { if (Set(ref _isOnline, value) && value) IsWaking = false; } }
-
-        private bool _isConnected;
-        public bool IsConnected { get => _isConnected; set => Set(ref _isConnected, value); }
 
         private bool _isActive;
         public bool IsActive { get => _isActive; set => Set(ref _isActive, value); }
@@ -65,25 +53,6 @@ namespace pelsaTia.Client.Core
         public int Fps { get => _fps; set => Set(ref _fps, value); }
         /// <summary>上次统计 FPS 的时间（毫秒）</summary>
         public long LastFpsUpdate;
-
-        private bool _isWaking;
-        /// <summary>已发送远程开机，等待上线</summary>
-        public bool IsWaking { get => _isWaking; private set => Set(ref _isWaking, value); }
-
-        private int _wakeSeq;
-
-        /// <summary>
-        /// 进入"开机中"状态，seconds 秒内未上线则恢复。再次调用重新计时。
-        /// </summary>
-        public void BeginWake(int seconds)
-        {
-            int seq = Interlocked.Increment(ref _wakeSeq);
-            IsWaking = true;
-            Task.Delay(seconds * 1000).ContinueWith(_ =>
-            {
-                if (seq == _wakeSeq) IsWaking = false;
-            });
-        }
 
         /// <summary>
         /// 断开后释放帧缓冲；下次连接从第一帧重新建立。

@@ -1,8 +1,5 @@
-using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.CommandWpf;
 using System;
 using System.Collections.ObjectModel;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 
@@ -13,24 +10,9 @@ namespace pelsaTia.Client.Views
     /// 更新方法在各目标的传输线程上调用：行和文字属性由 WPF 绑定切回界面线程，
     /// 集合的增删与关闭窗口的 Close 事件经界面 Dispatcher 执行。
     /// </summary>
-    public class vmDialogBatchProgress : ViewModelBase
+    public class vmDialogBatchProgress : vmDialogBase
     {
         #region 属性
-        private string _Title;
-        public string Title
-        {
-            get { return _Title; }
-            set { _Title = value; RaisePropertyChanged(() => Title); }
-        }
-
-        private string _Message;
-        /// <summary>结束时的结果文字（Complete / Fail）</summary>
-        public string Message
-        {
-            get { return _Message; }
-            set { _Message = value; RaisePropertyChanged(() => Message); }
-        }
-
         private string _OverallDetail;
         /// <summary>总体进度文字，如 "3 / 12 ｜ 成功 2  失败 1"</summary>
         public string OverallDetail
@@ -42,24 +24,6 @@ namespace pelsaTia.Client.Views
         /// <summary>每个目标一行，顺序与 InitItems 的 ips 相同</summary>
         public ObservableCollection<BatchTransferItem> Items { get; } = new ObservableCollection<BatchTransferItem>();
         #endregion
-
-        #region 命令
-        /// <summary>取消：只通知传输方停止，窗口由传输方随后调用 Fail 关闭</summary>
-        public RelayCommand cmdCancel { get; set; }
-        #endregion
-
-        #region 事件
-        public event Action OnCancel;
-        public event Action Close;
-        #endregion
-
-        /// <summary>窗口是否已关闭（只在界面线程读写）</summary>
-        private bool _closed;
-
-        public vmDialogBatchProgress()
-        {
-            cmdCancel = new RelayCommand(() => OnCancel?.Invoke());
-        }
 
         /// <summary>按目标 IP 建立各行（等待中）</summary>
         public void InitItems(string[] ips)
@@ -118,31 +82,6 @@ namespace pelsaTia.Client.Views
                 action();
             else
                 dispatcher.Invoke(action);
-        }
-
-        /// <summary>延时后在界面线程触发 Close（见 vmDialogProgress.CloseAfter）</summary>
-        private void CloseAfter(int closeDelayMs)
-        {
-            var dispatcher = Application.Current?.Dispatcher;
-            if (dispatcher == null) return;
-            Task.Delay(Math.Max(0, closeDelayMs)).ContinueWith(_ =>
-                dispatcher.BeginInvoke(new Action(() =>
-                {
-                    // 窗口已关闭（如用户点了标题栏关闭）时不再触发，对已关闭的窗口再调 Close 会抛异常
-                    if (_closed) return;
-                    _closed = true;
-                    Close?.Invoke();
-                })));
-        }
-
-        /// <summary>
-        /// 视图在窗口关闭后调用（界面线程）。不是由 Close 关闭的（用户点了标题栏关闭）按取消处理。
-        /// </summary>
-        public void ViewClosed()
-        {
-            if (_closed) return;
-            _closed = true;
-            OnCancel?.Invoke();
         }
     }
 }
