@@ -36,6 +36,8 @@ namespace pelsaTia.Host.Core
 
         private volatile bool _running;
         public bool IsRunning => _running;
+        /// <summary>至少有一个已获批准的控制端</summary>
+        public bool IsConnected => _controllers.Values.Any(x => x.Approved && !x.Closed);
         public bool RequireConnectConfirmation { get; set; }
         public string LastStartError { get; private set; }
 
@@ -135,8 +137,9 @@ namespace pelsaTia.Host.Core
                 if (!_running) return;
                 _running = false;
                 _stopSignal.Set();
-                SendDiscovery(UdpPackage.CreateOffline(_serverInfo));
                 _broadcastThread?.Join(2000);
+                // 广播线程结束后再发下线通知，免得最后一次在线广播排在它后面
+                SendDiscovery(UdpPackage.CreateOffline(_serverInfo));
                 _pollThread?.Join(2000);
 
                 if (_clipboardMonitor != null)
@@ -363,7 +366,7 @@ namespace pelsaTia.Host.Core
 
         private void RaiseState()
         {
-            OnConnectionStateChanged?.Invoke(_running, _controllers.Values.Any(x => x.Approved && !x.Closed));
+            OnConnectionStateChanged?.Invoke(_running, IsConnected);
         }
 
         /// <summary>按该控制端的推流参数截取主屏幕、缩放、编码并发送，直到断开；参数全为 0 时暂停</summary>

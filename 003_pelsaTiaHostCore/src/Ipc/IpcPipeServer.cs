@@ -132,7 +132,7 @@ namespace pelsaTia.Host.Core.Ipc
                         break;
                     case IpcCommand.Query:
                         resp.Running = _udp.IsRunning;
-                        resp.Connected = false;
+                        resp.Connected = _udp.IsConnected;
                         break;
                     case IpcCommand.SetRequireConfirm:
                         _udp.RequireConnectConfirmation = msg.Running;
