@@ -569,20 +569,10 @@ namespace pelsaTia.Client.Views
             target.Devices.Add(server);
             target.AddAssignedIp(server.Ip);
 
-            // Only the first other group found holding this same instance is examined. When that
-            // group is "所有电脑", the device stays there.
-            var groupsSnapshot = (DataContext as vmMain)?.obsServerGroup;
-            foreach (var g in groupsSnapshot ?? Enumerable.Empty<ServerGroup>())
-            {
-                if (g == target) continue;
-                if (g.Devices.Contains(server))
-                {
-                    if (g.GroupName == "所有电脑") break;  // "所有电脑"不参与移除
-                    g.Devices.Remove(server);
-                    g.RemoveAssignedIp(server.Ip);
-                    return;
-                }
-            }
+            // 从来源组（按下或右键设备时记录）移出；"所有电脑"不参与移除，从那里拖出即复制
+            var source = (DataContext as vmMain)?.rightClickedGroup;
+            if (source != null && source != target && source.GroupName != "所有电脑" && source.Devices.Remove(server))
+                source.RemoveAssignedIp(server.Ip);
         }
 
         /// <summary>从可视树结构中向上遍历, 找第一个 TreeViewItem(或 null).</summary>
@@ -771,12 +761,8 @@ namespace pelsaTia.Client.Views
                     var realTargetGrp = FindParentGroup(targetTvi);
                     if (realTargetGrp == null || realTargetGrp.GroupName == "所有电脑") return;
 
-                    // 找到被拖设备的来源组, 再查目标设备在目标组里的序号
-                    ServerGroup realSourceGrp = null;
-                    foreach (var g in vm.obsServerGroup)
-                    {
-                        if (g.Devices.Contains(server)) { realSourceGrp = g; break; }
-                    }
+                    // 被拖设备的来源组(按下鼠标时记录), 再查目标设备在目标组里的序号
+                    ServerGroup realSourceGrp = vm.rightClickedGroup;
                     if (realSourceGrp == null) return;
 
                     // A drop target that is not in its parent group's list leaves everything

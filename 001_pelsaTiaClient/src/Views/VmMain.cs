@@ -1606,9 +1606,9 @@ namespace pelsaTia.Client.Views
                     if (totalSent >= fileSize)
                     {
                         var completePkg = UdpPackage.CreateFileComplete(transferId);
-                        _udpClient.SendFilePackage(peerId, completePkg, flush: true);
                         var fileDoneState = _transferStates.GetOrAdd(transferId, _ => new TransferWaitState());
                         fileDoneState.FileAck.Reset();
+                        _udpClient.SendFilePackage(peerId, completePkg, flush: true);
                         bool gotFileAck = false;
                         // Waits up to 1200 × 100 ms = 120 s for the peer's file ack. The transfer
                         // is reported complete even without it, only with a different message.
@@ -1906,9 +1906,9 @@ namespace pelsaTia.Client.Views
                 if (totalSent >= fileSize)
                 {
                     var completePkg = UdpPackage.CreateFileComplete(transferId);
-                    _udpClient.SendFilePackage(peerId, completePkg, flush: true);
                     var fileDoneState = _transferStates.GetOrAdd(transferId, _ => new TransferWaitState());
                     fileDoneState.FileAck.Reset();
+                    _udpClient.SendFilePackage(peerId, completePkg, flush: true);
                     for (int i = 0; i < 1200; i++)
                     {
                         // Waits up to 120 s for the file ack. Success is counted whether or not it
