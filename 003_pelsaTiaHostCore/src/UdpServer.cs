@@ -270,10 +270,11 @@ namespace pelsaTia.Host.Core
                         {
                             byte[] data = new byte[packet.Length];
                             packet.CopyTo(data);
-                            // 未获批准的控制端发来的数据一律忽略
-                            if (!_controllers.TryGetValue(peerId, out c) || !c.Approved) return;
+                            if (!_controllers.TryGetValue(peerId, out c)) return;
                             package.Deserialize(data, 0, data.Length);
-                            HandlePackage(c, package);
+                            // 控制端连上即发推流参数，确认前先记下；其余数据在获批准前一律忽略
+                            if (c.Approved) HandlePackage(c, package);
+                            else if (package.Type == PackageType.StreamMode) c.Stream = package;
                         }
                         catch (Exception ex)
                         {

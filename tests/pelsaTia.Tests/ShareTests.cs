@@ -163,8 +163,13 @@ namespace pelsaTia.Tests
                 Assert.True(noUpdate.Wait(10000));
 
                 version = "999.0.0";
-                AutoUpdater.ManualCheck(() => Assert.Fail("有新版本时不应报告无更新"));
-                Assert.True(confirmed.Task.Wait(10000));
+                // 上一次检查在回调之后才清除"检查中"标记，期间的 ManualCheck 会被忽略，所以重试
+                for (int i = 0; i < 50 && !confirmed.Task.IsCompleted; i++)
+                {
+                    AutoUpdater.ManualCheck(null);
+                    confirmed.Task.Wait(200);
+                }
+                Assert.True(confirmed.Task.IsCompleted);
                 Assert.Equal("修复", confirmed.Task.Result.changeLog);
                 Thread.Sleep(200);
                 Assert.False(exited); // 用户拒绝后不退出

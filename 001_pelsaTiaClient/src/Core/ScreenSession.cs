@@ -64,6 +64,8 @@ namespace pelsaTia.Client.Core
             ScreenBitmap = null;
             PixelBuffer = null;
             Bitmap = null;
+            ServerScreenWidth = 0;   // vmMain 以宽为 0 判断第一帧
+            ServerScreenHeight = 0;
         }
     }
 }

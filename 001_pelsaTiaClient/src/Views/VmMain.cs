@@ -403,6 +403,8 @@ namespace pelsaTia.Client.Views
         public void RemoveStandalonePeer(uint peerId)
         {
             _standalonePeerIds.Remove(peerId);
+            // 卡片回到屏幕墙：恢复屏幕墙的推流参数（独立窗口发的原始分辨率参数不在缓存里）
+            if (_sessionMap.TryGetValue(peerId, out var session)) SendConfigToPeer(peerId, session, force: true);
             // The card is back on the wall, so its visibility decides pause or resume again.
             UpdateVisibilityStates(); // 混合模式：刷新父界面可见性
         }
@@ -697,7 +699,7 @@ namespace pelsaTia.Client.Views
         {
             var sv = _view.FindName("ScreenScrollViewer") as ScrollViewer;
             if (sv == null) return;
-            double availW = sv.ActualWidth - 4;
+            double availW = sv.ActualWidth - 4 - SystemParameters.VerticalScrollBarWidth; // 留出竖向滚动条
             double availH = sv.ActualHeight - 4;
             if (availW <= 10 || availH <= 10) return;
             int columns = ArrangeColumns < 1 ? 2 : ArrangeColumns;
@@ -740,7 +742,7 @@ namespace pelsaTia.Client.Views
         {
             var sv = _view.FindName("ScreenScrollViewer") as ScrollViewer;
             if (sv == null) return ArrangeColumns >= 1 ? ArrangeColumns : 2;
-            double availW = sv.ActualWidth - 4;
+            double availW = sv.ActualWidth - 4 - SystemParameters.VerticalScrollBarWidth; // 留出竖向滚动条
             double availH = sv.ActualHeight - 4;
             if (availW <= 10 || availH <= 10) return 2;
             int total = Sessions.Count;
@@ -2255,6 +2257,10 @@ namespace pelsaTia.Client.Views
                                     {
                                         _sessionMap.TryRemove(session.PeerId, out _);
                                         _standalonePeerIds.Remove(session.PeerId); _pausedPeerIds.Remove(session.PeerId);
+                                        _lastPeerConfig.Remove(session.PeerId);
+                                        // DisconnectByAddress 不产生断开事件，这里代为结束激活并关闭独立窗口
+                                        DisconnectActivation(session.PeerId);
+                                        SessionDisconnected?.Invoke(session.PeerId);
                                         // Zeroing the peer id makes later lookups by the old id
                                         // miss this card.
                                         session.PeerId = 0;
@@ -2369,6 +2375,7 @@ namespace pelsaTia.Client.Views
 
                 _sessionMap.TryRemove(peerId, out ScreenSession removedSession);
                 _standalonePeerIds.Remove(peerId); _pausedPeerIds.Remove(peerId);
+                _lastPeerConfig.Remove(peerId); // 下次连接（可能复用同一 peerId）要重新下发推流参数
                 DisconnectActivation(peerId);
                 removedSession?.Cleanup();
                 SessionDisconnected?.Invoke(peerId);

@@ -210,6 +210,7 @@ namespace pelsaTia.Client.Views
             if (Result.Code == 200)
             {
                 HandyControl.Controls.Growl.SuccessGlobal("注册成功，已登录！");
+                Utils.WriteAppConfig("UserName", RegisterUserName.Trim()); // 自动登录读取 UserName/UserPwd 这一对
                 // When saving is off, any earlier stored password is removed, so an old one is
                 // never filled in again.
                 if (IsSavePwd)
