@@ -2,9 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using pelsaTia.Share;
@@ -135,27 +132,12 @@ namespace pelsaTia.Tests
         [Fact]
         public void ManualCheckWithoutNewerVersionRunsCallbackAndNewerAsksConfirmation()
         {
-            int port = FreePort();
             string version = "0.0.0";
-            using (var listener = new HttpListener())
+            using (var api = new FakeWebApi(req => (200, "{\"version\":\"" + version + "\",\"packageUrl\":\"update/p.zip\",\"changeLog\":\"修复\"}")))
             {
-                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-                listener.Start();
-                Task.Run(() =>
-                {
-                    while (listener.IsListening)
-                    {
-                        HttpListenerContext ctx;
-                        try { ctx = listener.GetContext(); } catch { return; }
-                        byte[] body = Encoding.UTF8.GetBytes("{\"version\":\"" + version + "\",\"packageUrl\":\"update/p.zip\",\"changeLog\":\"修复\"}");
-                        ctx.Response.OutputStream.Write(body, 0, body.Length);
-                        ctx.Response.Close();
-                    }
-                });
-
                 var confirmed = new TaskCompletionSource<UpdateManifest>();
                 bool exited = false;
-                AutoUpdater.Start($"http://127.0.0.1:{port}", "update/version.json", "pelsaTiaClient.exe", true, false,
+                AutoUpdater.Start(api.Url, "update/version.json", "pelsaTiaClient.exe", true, false,
                     m => { confirmed.TrySetResult(m); return Task.FromResult(false); }, () => exited = true);
 
                 var noUpdate = new ManualResetEventSlim();
@@ -174,15 +156,6 @@ namespace pelsaTia.Tests
                 Thread.Sleep(200);
                 Assert.False(exited); // 用户拒绝后不退出
             }
-        }
-
-        internal static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
     }
 }
