@@ -65,6 +65,8 @@ namespace pelsaTia.Host.Core
             public volatile UdpPackage Stream = UdpPackage.CreateStreamModeConfig(0, 0, DEFAULT_FPS, DEFAULT_QUALITY);
             /// <summary>正在接收的文件，只在轮询线程上访问</summary>
             public readonly Dictionary<int, FileStream> Files = new Dictionary<int, FileStream>();
+            /// <summary>元数据一步成功（文件已打开或文件夹已建立）的传输，只有它们在完成时确认</summary>
+            public readonly HashSet<int> Ready = new HashSet<int>();
         }
 
         public bool Start(string ip, ushort port)
@@ -441,6 +443,7 @@ namespace pelsaTia.Host.Core
                 case FileTransferStage.Meta:
                     {
                         CloseFile(c, id);
+                        c.Ready.Remove(id);
                         string dir = p.FileSaveTarget == FileSaveTarget.CurrentDir ? Environment.CurrentDirectory : p.FileSavePath;
                         // 文件名可带以 '/' 分隔的相对路径，以 '/' 结尾的是要建立的文件夹
                         string target = Path.Combine(dir, p.FileName.Replace('/', Path.DirectorySeparatorChar));
@@ -455,6 +458,7 @@ namespace pelsaTia.Host.Core
                             c.Files[id] = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.Read);
                             OnMessageReceived?.Invoke("开始接收文件 " + target + " (" + Utils.FormatByteSize(p.FileSize) + ")");
                         }
+                        c.Ready.Add(id);
                     }
                     break;
                 case FileTransferStage.Chunk:
@@ -472,7 +476,8 @@ namespace pelsaTia.Host.Core
                     break;
                 case FileTransferStage.Complete:
                     CloseFile(c, id);
-                    Send(c, 2, UdpPackage.CreateFileTransferAck(id), ENet.PacketFlags.Reliable);
+                    if (c.Ready.Remove(id))
+                        Send(c, 2, UdpPackage.CreateFileTransferAck(id), ENet.PacketFlags.Reliable);
                     break;
             }
         }

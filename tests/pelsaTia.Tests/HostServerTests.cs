@@ -192,6 +192,16 @@ namespace pelsaTia.Tests
                     send(4, "b/c/", new byte[0], FileSaveTarget.CurrentDir, null);
                     Assert.Equal(small, File.ReadAllBytes(Path.Combine(cwd, "b", "x.txt")));
                     Assert.True(Directory.Exists(Path.Combine(cwd, "b", "c")));
+
+                    // 保存位置在普通文件 a.bin 之下：元数据一步失败，完成时不确认
+                    foreach (var bad in new[] { Tuple.Create(5, "a.bin/sub/e.bin"), Tuple.Create(6, "a.bin/d/") })
+                    {
+                        Assert.True(rig.Client.SendFilePackage(rig.PeerId, UdpPackage.CreateFileMeta(bad.Item1, bad.Item2, 0, FileSaveTarget.Path, saveDir)));
+                        Assert.True(rig.Client.SendFilePackage(rig.PeerId, UdpPackage.CreateFileComplete(bad.Item1)));
+                    }
+                    send(7, "ok/", new byte[0], FileSaveTarget.Path, saveDir); // 同一可靠通道按序处理，它的确认在前两个之后
+                    Assert.DoesNotContain(5, fileAcks);
+                    Assert.DoesNotContain(6, fileAcks);
                 }
             }
             finally

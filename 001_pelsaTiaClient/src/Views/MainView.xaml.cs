@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -812,7 +812,7 @@ namespace pelsaTia.Client.Views
 
                 if (targetTvi.DataContext is ServerGroup tgroup && tgroup.GroupName != "所有电脑")
                 {
-                    MoveServerIntoGroup(tgroup, server);
+                    MoveServersIntoGroup(tgroup, new[] { server });
                     e.Handled = true;
                     return;
                 }
