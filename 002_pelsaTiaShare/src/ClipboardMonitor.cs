@@ -36,6 +36,8 @@ namespace pelsaTia.Share
         public void Stop()
         {
             if (_thread == null) return;
+            // 刚 Start 时线程可能还没建好窗口：等它建好（或线程已退出），否则消息循环无法结束
+            SpinWait.SpinUntil(() => _window != null || !_thread.IsAlive, 5000);
             var win = _window;
             _window = null;
             if (win != null)

@@ -17,6 +17,7 @@ namespace pelsaTia.Share {
             EncoderParameters p;
             if (!_encoderParamsPool.TryDequeue(out p))
                 p = new EncoderParameters(1);
+            p.Param[0]?.Dispose(); // 池里复用的参数对象：先释放上一次的 EncoderParameter
             p.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
             byte[] result;
             using (var ms = new MemoryStream()) {

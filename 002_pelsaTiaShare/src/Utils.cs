@@ -119,6 +119,7 @@ namespace pelsaTia.Share
         private static readonly string ConfigFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appconfig.json");
 
         // ---- Helper: app JSON config (via System.Web.Script.Serialization) ----
+        /// <summary>文件被锁或无权读取时返回 null（调用方不得拿空字典覆盖它）；内容损坏视为空</summary>
         public static Dictionary<string, string> LoadJsonDict(string path)
         {
             var dict = new Dictionary<string, string>();
@@ -130,7 +131,8 @@ namespace pelsaTia.Share
                     dict = _jsonSerializer.Deserialize<Dictionary<string, string>>(json) ?? dict;
                 }
             }
-            catch { /* 损坏/读失败 → 视为空 */ }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { return null; }
+            catch { /* 损坏 → 视为空 */ }
             return dict;
         }
 
@@ -146,12 +148,13 @@ namespace pelsaTia.Share
         public static string ReadAppSettings(string key)
         {
             var dict = LoadJsonDict(ConfigFilePath);
-            return dict.TryGetValue(key, out var val) ? val : null;
+            return dict != null && dict.TryGetValue(key, out var val) ? val : null;
         }
 
         public static void WriteAppConfig(string key, string value)
         {
             var dict = LoadJsonDict(ConfigFilePath);
+            if (dict == null) return; // 读不出时不写，免得丢掉其他设置
             dict[key] = value;
             SaveJsonDict(ConfigFilePath, dict);
         }
@@ -159,7 +162,7 @@ namespace pelsaTia.Share
         public static void RemoveAppConfig(string key)
         {
             var dict = LoadJsonDict(ConfigFilePath);
-            if (dict.Remove(key))
+            if (dict != null && dict.Remove(key))
                 SaveJsonDict(ConfigFilePath, dict);
         }
     }

@@ -36,14 +36,14 @@ string? Bearer(HttpRequest req)
 }
 
 app.MapPost("/api/Sms/SendCode", (string? phoneNumber) => store.SendCode(phoneNumber));
-app.MapPost("/api/User/Register", (string? phoneNumber, string? password, string? code) => store.Register(phoneNumber, password, code));
-app.MapPost("/api/User/Login", (string? phoneNumber, string? password, string? clientType) => store.Login(phoneNumber, password, clientType));
+app.MapPost("/api/User/Register", (RegisterBody? b) => store.Register(b?.phoneNumber, b?.password, b?.code));
+app.MapPost("/api/User/Login", (LoginBody? b) => store.Login(b?.phoneNumber, b?.password, b?.clientType));
 app.MapPost("/api/User/RefreshToken", (TokenBody? body) => store.Refresh(body?.RefreshToken));
 app.MapPost("/api/User/Logout", (TokenBody? body) => store.Logout(body?.RefreshToken));
 app.MapGet("/api/User/Get", (HttpRequest req) => store.GetUser(Bearer(req)));
 app.MapPost("/api/User/GetUserStatus", (HttpRequest req) => store.GetUser(Bearer(req)));
-app.MapPost("/api/User/ModifyPwd", (string? phoneNumber, string? password, string? newpassword) => store.ModifyPwd(phoneNumber, password, newpassword));
-app.MapPost("/api/User/ForgotPassword", (string? phoneNumber, string? newPassword, string? verificationCode) => store.ForgotPassword(phoneNumber, newPassword, verificationCode));
+app.MapPost("/api/User/ModifyPwd", (ModifyPwdBody? b) => store.ModifyPwd(b?.phoneNumber, b?.password, b?.newpassword));
+app.MapPost("/api/User/ForgotPassword", (ForgotPasswordBody? b) => store.ForgotPassword(b?.phoneNumber, b?.newPassword, b?.verificationCode));
 app.MapPost("/api/ClientOnline/report", (string? machineCode, string? userName, int? hostCount, int? onlineHostCount) => store.ReportOnline(machineCode, userName, hostCount ?? 0, onlineHostCount ?? 0));
 app.MapPost("/api/ClientOnline/offline", (string? machineCode) => store.ReportOffline(machineCode));
 app.MapGet("/api/config/allow-remote-localhost", () => new Reply(200, "成功", allowRemoteLocalhost));
@@ -54,6 +54,11 @@ app.Run();
 record Reply(int code, string msg, object? data);
 
 record TokenBody(string? RefreshToken);
+// 带密码的请求把字段放在 JSON 请求体里
+record LoginBody(string? phoneNumber, string? password, string? clientType);
+record RegisterBody(string? phoneNumber, string? password, string? code);
+record ModifyPwdBody(string? phoneNumber, string? password, string? newpassword);
+record ForgotPasswordBody(string? phoneNumber, string? newPassword, string? verificationCode);
 
 /// <summary>客户端 pelsaTia.Client.Models.User 的形状（Pwd 从不返回）</summary>
 class User

@@ -51,6 +51,22 @@ namespace pelsaTia.Tests
         }
 
         [Fact]
+        public void LoadGivesSavedRemarkToDeviceAlreadyListed()
+        {
+            var saved = new ServerGroup { GroupName = "所有电脑" };
+            saved.Devices.Add(new ServerInfo { Ip = "127.0.0.13", Remark = "前台" }); saved.AddAssignedIp("127.0.0.13");
+            GroupHelper.Save(new[] { saved });
+
+            // 设备在加载前已被发现（在线），"所有电脑"里已有它
+            var online = new ServerInfo { Ip = "127.0.0.13", IsOnline = true };
+            var all = new ServerGroup { GroupName = "所有电脑" };
+            all.Devices.Add(online);
+            GroupHelper.Load(new ObservableCollection<ServerGroup> { all }, ip => all.Devices.FirstOrDefault(d => d.Ip == ip));
+            Assert.Same(online, Assert.Single(all.Devices));
+            Assert.Equal("前台", online.Remark);
+        }
+
+        [Fact]
         public void OldListFormatLoads()
         {
             File.WriteAllText(FilePath,

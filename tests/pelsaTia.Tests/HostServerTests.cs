@@ -86,6 +86,34 @@ namespace pelsaTia.Tests
         }
 
         [Fact]
+        public void ConnectAttemptDroppedByAddressNeverConnects()
+        {
+            ushort port = FreePort();
+            var server = new UdpServer();
+            bool clientUp = false;
+            using (var client = new UdpClient())
+            {
+                client.OnPeerConnectionStateChanged += (id, addr, up) => clientUp |= up;
+                client.Start();
+                // 服务器还没启动，连接请求挂起重发；此时按地址断开
+                client.Connect("127.0.0.1", port);
+                client.DisconnectByAddress("127.0.0.1", port);
+                Assert.True(server.Start("127.0.0.1", port), server.LastStartError);
+                try
+                {
+                    // ENet 重发的请求约 1 秒内到达服务器，但控制端不得把它当作已连接
+                    Assert.False(WaitFor(() => clientUp, 3000));
+                    Assert.False(client.IsConnected);
+                    Assert.False(server.IsConnected);
+                }
+                finally
+                {
+                    server.Stop();
+                }
+            }
+        }
+
+        [Fact]
         public void ConnectWithWrongKeyIsDropped()
         {
             ushort port = FreePort();

@@ -33,8 +33,10 @@ namespace pelsaTia.Tests
             Config.Token = "old"; Config.RefreshToken = "r1"; Config.LoginUser = new User { UserName = "13800000000" };
         }
 
-        [Fact]
-        public async Task Expired401IsRefreshedOnceAndReplayed()
+        [Theory]
+        [InlineData(200, "{\"Code\":401,\"Msg\":\"expired\"}")]
+        [InlineData(401, "")]   // HTTP 401 且空包体
+        public async Task Expired401IsRefreshedOnceAndReplayed(int expiredStatus, string expiredBody)
         {
             using (var api = new FakeWebApi(req =>
             {
@@ -42,7 +44,7 @@ namespace pelsaTia.Tests
                     return (200, "{\"Code\":200,\"Data\":{\"accessToken\":\"new\",\"refreshToken\":\"r2\"}}");
                 return req.Headers["Authorization"] == "Bearer new"
                     ? (200, "{\"Code\":200,\"Msg\":\"ok\"}")
-                    : (200, "{\"Code\":401,\"Msg\":\"expired\"}");
+                    : (expiredStatus, expiredBody);
             }))
             {
                 LogIn();

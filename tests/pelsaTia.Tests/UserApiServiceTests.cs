@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using pelsaTia.Client.ApiService;
 using pelsaTia.Client.Common;
@@ -21,9 +22,13 @@ namespace pelsaTia.Tests
         [Fact]
         public async Task LoginStoresTokensUserAndAdminFlag()
         {
-            using (var api = new FakeWebApi(req => (200,
-                "{\"Code\":200,\"Data\":{\"accessToken\":\"t1\",\"refreshToken\":\"r1\",\"isAdmin\":true," +
-                "\"user\":{\"UserName\":\"13800000000\",\"IsActive\":true,\"MaxConcurrent\":5}}}")))
+            string body = null;
+            using (var api = new FakeWebApi(req =>
+            {
+                body = new StreamReader(req.InputStream).ReadToEnd();
+                return (200, "{\"Code\":200,\"Data\":{\"accessToken\":\"t1\",\"refreshToken\":\"r1\",\"isAdmin\":true," +
+                    "\"user\":{\"UserName\":\"13800000000\",\"IsActive\":true,\"MaxConcurrent\":5}}}");
+            }))
             {
                 Config.WebApiUrl = api.Url;
                 var res = await UserApiService.LoginAsync(" 13800000000 ", "pw");
@@ -33,7 +38,9 @@ namespace pelsaTia.Tests
                 Assert.True(Config.IsAdmin);
                 Assert.Equal("13800000000", Config.LoginUser.UserName);
                 Assert.Equal(5, Config.LoginUser.MaxConcurrent);
-                Assert.Equal("POST /api/User/Login?phoneNumber=13800000000&password=pw&clientType=Client|", Assert.Single(api.Requests));
+                // 密码只在请求体里，不进 URL
+                Assert.Equal("POST /api/User/Login|", Assert.Single(api.Requests));
+                Assert.Equal("{\"phoneNumber\":\"13800000000\",\"password\":\"pw\",\"clientType\":\"Client\"}", body);
             }
         }
 

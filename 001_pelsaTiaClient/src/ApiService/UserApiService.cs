@@ -26,8 +26,10 @@ namespace pelsaTia.Client.ApiService
             if (string.IsNullOrWhiteSpace(password))
                 return new ApiResult { Code = 400, Msg = "密码不能为空" };
 
-            string url = $"{Config.WebApiUrl}/api/User/Login?phoneNumber={Uri.EscapeDataString(phoneNumber.Trim())}&password={Uri.EscapeDataString(password.Trim())}&clientType=Client";
-            var res = await HttpClientHelper.RequestAsync<ApiResult>(url, HttpMethod.Post);
+            // 账号密码放在 JSON 请求体里，不进 URL（URL 会被服务器和代理记进日志）
+            string url = $"{Config.WebApiUrl}/api/User/Login";
+            string body = Newtonsoft.Json.JsonConvert.SerializeObject(new { phoneNumber = phoneNumber.Trim(), password = password.Trim(), clientType = "Client" });
+            var res = await HttpClientHelper.RequestAsync<ApiResult>(url, HttpMethod.Post, body);
             if (res?.Code == 200)
                 HttpClientHelper.ParseLoginResponse(res);
             return res;
@@ -42,8 +44,9 @@ namespace pelsaTia.Client.ApiService
             if (string.IsNullOrWhiteSpace(code))
                 return new ApiResult { Code = 400, Msg = "验证码不能为空" };
 
-            string url = $"{Config.WebApiUrl}/api/User/Register?phoneNumber={Uri.EscapeDataString(phoneNumber.Trim())}&password={Uri.EscapeDataString(password.Trim())}&code={Uri.EscapeDataString(code.Trim())}";
-            var res = await HttpClientHelper.RequestAsync<ApiResult>(url, HttpMethod.Post);
+            string url = $"{Config.WebApiUrl}/api/User/Register";
+            string body = Newtonsoft.Json.JsonConvert.SerializeObject(new { phoneNumber = phoneNumber.Trim(), password = password.Trim(), code = code.Trim() });
+            var res = await HttpClientHelper.RequestAsync<ApiResult>(url, HttpMethod.Post, body);
             if (res?.Code == 200)
                 HttpClientHelper.ParseLoginResponse(res);
             return res;
@@ -58,8 +61,9 @@ namespace pelsaTia.Client.ApiService
             if (string.IsNullOrWhiteSpace(verificationCode))
                 return new ApiResult { Code = 400, Msg = "验证码不能为空" };
 
-            string url = $"{Config.WebApiUrl}/api/User/ForgotPassword?phoneNumber={Uri.EscapeDataString(phoneNumber.Trim())}&newPassword={Uri.EscapeDataString(newPassword.Trim())}&verificationCode={Uri.EscapeDataString(verificationCode.Trim())}";
-            return await HttpClientHelper.RequestAsync<ApiResult>(url, HttpMethod.Post);
+            string url = $"{Config.WebApiUrl}/api/User/ForgotPassword";
+            string body = Newtonsoft.Json.JsonConvert.SerializeObject(new { phoneNumber = phoneNumber.Trim(), newPassword = newPassword.Trim(), verificationCode = verificationCode.Trim() });
+            return await HttpClientHelper.RequestAsync<ApiResult>(url, HttpMethod.Post, body);
         }
 
         public static async Task<ApiResult?> RefreshTokenAsync()
@@ -107,8 +111,9 @@ namespace pelsaTia.Client.ApiService
             if (string.IsNullOrWhiteSpace(newpassword))
                 return new ApiResult { Code = 400, Msg = "新密码不能为空" };
 
-            string url = $"{Config.WebApiUrl}/api/User/ModifyPwd?phoneNumber={Uri.EscapeDataString(phoneNumber.Trim())}&password={Uri.EscapeDataString(password.Trim())}&newpassword={Uri.EscapeDataString(newpassword.Trim())}";
-            var res = await HttpClientHelper.RequestAsync<ApiResult>(url, HttpMethod.Post);
+            string url = $"{Config.WebApiUrl}/api/User/ModifyPwd";
+            string body = Newtonsoft.Json.JsonConvert.SerializeObject(new { phoneNumber = phoneNumber.Trim(), password = password.Trim(), newpassword = newpassword.Trim() });
+            var res = await HttpClientHelper.RequestAsync<ApiResult>(url, HttpMethod.Post, body);
             if (res?.Code == 200)
                 HttpClientHelper.ParseLoginResponse(res);
             return res;
@@ -136,7 +141,7 @@ namespace pelsaTia.Client.ApiService
                     var obj = Newtonsoft.Json.Linq.JObject.FromObject(res.Data);
                     r.Data = obj.ToObject<T>();
                 }
-                catch { }
+                catch (Exception ex) { r.Code = 500; r.Msg = "响应格式异常：" + ex.Message; }
             }
             return r;
         }

@@ -63,8 +63,11 @@ namespace pelsaTia.Client.Common
 
                 if (isAll)
                 {
-                    if (findDevice(ip) == null)
+                    var found = findDevice(ip);
+                    if (found == null)
                         group.Devices.Add(new ServerInfo { Ip = ip, Mac = mac, IsOnline = false, Remark = remark });
+                    else if (!string.IsNullOrEmpty(remark))
+                        found.Remark = remark;   // 已发现（在线）的设备也要带上保存的备注
                 }
                 else
                 {
@@ -155,7 +158,12 @@ namespace pelsaTia.Client.Common
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                // 读不出的分组文件先另存一份，免得之后的保存把其中的分组覆盖掉
+                try { File.Copy(FilePath, FilePath + ".bak", true); } catch { }
+                HandyControl.Controls.Growl.ErrorGlobal("分组文件读取失败，原文件已另存为 servers.json.bak");
+            }
         }
 
         /// <summary>
@@ -192,7 +200,10 @@ namespace pelsaTia.Client.Common
                 var json = JsonConvert.SerializeObject(root, Formatting.Indented);
                 File.WriteAllText(FilePath, json);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                HandyControl.Controls.Growl.ErrorGlobal("分组保存失败：" + ex.Message);
+            }
         }
     }
 }

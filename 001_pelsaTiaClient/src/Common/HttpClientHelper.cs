@@ -87,11 +87,13 @@ namespace pelsaTia.Client.Common
             bool acquired = false;
             try
             {
+                // 排队前记下刷新序号：等到闸门时若别的请求已刷新成功，直接用新令牌重放，不再刷新一次
+                var seq = System.Threading.Volatile.Read(ref _refreshSeq);
                 // acquired is set only after the wait succeeds, so the finally block never
                 // releases a slot it did not take.
                 await _refreshGate.WaitAsync().ConfigureAwait(false);
                 acquired = true;
-                var seq = System.Threading.Volatile.Read(ref _refreshSeq);
+                if (System.Threading.Volatile.Read(ref _refreshSeq) != seq) return true;
                 try
                 {
                     // The refresh call uses its own 30-second client and sends no Authorization
@@ -171,9 +173,10 @@ namespace pelsaTia.Client.Common
                     var apiJson = Newtonsoft.Json.JsonConvert.SerializeObject(apiError);
                     result = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(apiJson);
                 }
-                return result;
+                // HTTP 401 继续往下走刷新与重放（未禁用刷新时），其余直接返回
+                if (apiError.Code != 401 || disableRefresh) return result;
             }
-            try
+            else try
             {
                 result = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(body);
             }

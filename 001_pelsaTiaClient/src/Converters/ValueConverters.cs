@@ -48,10 +48,10 @@ namespace pelsaTia.Client.Converters
         {
             if (value is double w)
             {
-                // The parameter must be a string; TryParse uses the current culture. With a width
-                // of 300 and "0.5", the result is 150. A non-double value or an unparsable
-                // parameter is returned unchanged.
-                if (parameter is string ratioStr && double.TryParse(ratioStr, out double ratio))
+                // The parameter must be a string written as in XAML ("0.5"), so it is parsed with
+                // the invariant culture. With a width of 300 and "0.5", the result is 150. A
+                // non-double value or an unparsable parameter is returned unchanged.
+                if (parameter is string ratioStr && double.TryParse(ratioStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double ratio))
                     return w * ratio;
             }
             return value;
@@ -72,7 +72,7 @@ namespace pelsaTia.Client.Converters
         {
             if (value is double w)
             {
-                if (parameter is string subStr && double.TryParse(subStr, out double sub))
+                if (parameter is string subStr && double.TryParse(subStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double sub))
                 {
                     // The result is clamped at 0 because a negative width is not allowed in WPF
                     // layout. For example, 100 - 120 gives 0. A non-double value or a bad

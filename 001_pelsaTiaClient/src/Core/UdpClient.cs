@@ -159,8 +159,17 @@ namespace pelsaTia.Client.Core
             // Address reuse must be set before Bind, so that another listener on this machine can
             // share the discovery port.
             var client = new System.Net.Sockets.UdpClient { ExclusiveAddressUse = false };
-            client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            client.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+            try
+            {
+                client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                client.Client.Bind(new IPEndPoint(IPAddress.Any, port));
+            }
+            catch
+            {
+                // 绑定失败（端口被占）时关掉这个套接字，重试不再每次漏一个句柄
+                client.Dispose();
+                throw;
+            }
             return client;
         }
 
@@ -490,7 +499,12 @@ namespace pelsaTia.Client.Core
                         string peerAddress = string.Format("{0}:{1}", netEvent.Peer.IP, netEvent.Peer.Port);
 
                         string pending;
-                        _pendingPeers.TryRemove(peerId, out pending);
+                        if (!_pendingPeers.TryRemove(peerId, out pending))
+                        {
+                            // 这次连接请求已被 DisconnectByAddress 撤销：断开它，不登记为已连接
+                            lock (_lock) netEvent.Peer.DisconnectNow(0);
+                            break;
+                        }
 
                         _peers[peerId] = netEvent.Peer;
                         _peerAddresses[peerId] = peerAddress;

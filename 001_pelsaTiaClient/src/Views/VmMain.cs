@@ -524,6 +524,7 @@ namespace pelsaTia.Client.Views
                 return;
             Task.Run(() =>
             {
+                int lastX = x, lastY = y;
                 try
                 {
                     while (true)
@@ -534,6 +535,10 @@ namespace pelsaTia.Client.Views
                         int py = Interlocked.Exchange(ref _pendingMouseY, int.MinValue);
                         if (px == int.MinValue && py == int.MinValue)
                             return;
+                        // 调用方只写了一个坐标时，另一个沿用上次发出的值
+                        if (px == int.MinValue) px = lastX;
+                        if (py == int.MinValue) py = lastY;
+                        lastX = px; lastY = py;
                         _udpClient.SendMouseEventToAll(MouseAction.Move, MouseButton.Left, px, py, 0);
                         Thread.Sleep(1);
                     }
@@ -1977,8 +1982,12 @@ namespace pelsaTia.Client.Views
             session.ServerScreenHeight = originalHeight;
             if (firstFrame && originalWidth > 0)
             {
-                ApplyDynamicConfig(peerId);
-                UpdateVisibilityStates();
+                // 暂停/独立窗口集合和推流参数缓存只在界面线程上改
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    ApplyDynamicConfig(peerId);
+                    UpdateVisibilityStates();
+                });
             }
             // Frames for a card scrolled out of view are dropped, but only once a bitmap exists.
             // That way every card shows at least its first frame.
@@ -2374,13 +2383,14 @@ namespace pelsaTia.Client.Views
             {
 
                 _sessionMap.TryRemove(peerId, out ScreenSession removedSession);
-                _standalonePeerIds.Remove(peerId); _pausedPeerIds.Remove(peerId);
-                _lastPeerConfig.Remove(peerId); // 下次连接（可能复用同一 peerId）要重新下发推流参数
                 DisconnectActivation(peerId);
                 removedSession?.Cleanup();
                 SessionDisconnected?.Invoke(peerId);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
+                    // 这些集合只在界面线程上改，网络线程不碰
+                    _standalonePeerIds.Remove(peerId); _pausedPeerIds.Remove(peerId);
+                    _lastPeerConfig.Remove(peerId); // 下次连接（可能复用同一 peerId）要重新下发推流参数
                     if (removedSession != null)
                     {
                         removedSession.PeerId = 0;

@@ -402,6 +402,7 @@ namespace pelsaTia.Client.Views
                 new DialogErrorView(Result.Msg, HintType.Error) { Owner = Application.Current.MainWindow }.ShowDialog();
                 // On a failed send the flag is cleared at once, so the user can ask again without
                 // waiting.
+                _view.btnRegisterYzm.Content = "获取验证码";
                 _isSmsCounting = false;
                 cmdRegisterYzm.RaiseCanExecuteChanged();
             }
@@ -448,6 +449,7 @@ namespace pelsaTia.Client.Views
             {
                 new DialogErrorView(Result.Msg, HintType.Error) { Owner = Application.Current.MainWindow }.ShowDialog();
                 // A failed send re-enables the find-back button without a countdown.
+                _view.btnFindBackYzm.Content = "获取验证码";
                 _isSmsCounting = false;
                 cmdFindBackPwdYzm.RaiseCanExecuteChanged();
             }

@@ -120,7 +120,7 @@ namespace pelsaTia.Host.Core.Ipc
                     {
                         case IpcMsgType.CommandResponse:
                             if (msg.Seq >= 0 && msg.Seq < _pending.Length)
-                                _pending[msg.Seq].TrySetResult(messageToResult(msg));
+                                _pending[msg.Seq]?.TrySetResult(messageToResult(msg));
                             break;
                         case IpcMsgType.Event:
                             HandleEvent(msg);
@@ -131,7 +131,7 @@ namespace pelsaTia.Host.Core.Ipc
             catch { }
             finally
             {
-                HandleDisconnected();
+                HandleDisconnected(pipe);
             }
         }
 
@@ -149,21 +149,23 @@ namespace pelsaTia.Host.Core.Ipc
             }
         }
 
-        private void HandleDisconnected()
+        private void HandleDisconnected(PipeStream pipe)
         {
             try
             {
-                IsConnected = false;
                 lock (_writeLock)
                 {
+                    // 重连线程已换上新管道时，那是新连接：旧读循环不关它、不取消它的请求
+                    if (_pipe != null && _pipe != pipe) return;
+                    IsConnected = false;
                     try { _pipe?.Close(); } catch { }
                     _pipe = null;
-                }
-                for (int i = 0; i < _pending.Length; i++)
-                {
-                    var tcs = _pending[i];
-                    _pending[i] = null;
-                    tcs?.TrySetCanceled();
+                    for (int i = 0; i < _pending.Length; i++)
+                    {
+                        var tcs = _pending[i];
+                        _pending[i] = null;
+                        tcs?.TrySetCanceled();
+                    }
                 }
             }
             catch (Exception ex)

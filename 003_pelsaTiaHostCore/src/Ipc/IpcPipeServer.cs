@@ -12,6 +12,7 @@ namespace pelsaTia.Host.Core.Ipc
 
         private readonly UdpServer _udp;
         private PipeStream _currentStream;
+        private NamedPipeServerStream _waitingPipe;
         private volatile bool _running;
         private readonly object _writeLock = new object();
         private const int MAX_INSTANCES = 4;
@@ -43,6 +44,7 @@ namespace pelsaTia.Host.Core.Ipc
             try
             {
                 NamedPipeServerStream server = CreateServerPipe();
+                _waitingPipe = server;
                 server.BeginWaitForConnection(OnConnected, server);
             }
             catch
@@ -99,9 +101,10 @@ namespace pelsaTia.Host.Core.Ipc
                         try { _currentStream = null; } catch { }
                     }
                 }
-                AcceptNext();
             });
             readLoop.Start();
+            // 连上一个就立刻再等下一个：新的控制端连进来时替换旧的（见上面关闭 _currentStream）
+            AcceptNext();
         }
 
         private void OnIncomingMessage(PipeStream pipe, IpcMessage msg)
@@ -200,6 +203,7 @@ namespace pelsaTia.Host.Core.Ipc
         public void Dispose()
         {
             _running = false;
+            try { _waitingPipe?.Close(); } catch { } // 正在等待连接的实例也关掉，释放后不再有人连进来
             lock (_writeLock)
             {
                 try { _currentStream?.Close(); } catch { }
