@@ -16,7 +16,7 @@ namespace pelsaTia.Client
             base.OnStartup(e);
 
             // 设置文件里可选的 WebApiUrl（例如指向本机的 Web API）
-            string webApiUrl = Utils.ReadAppSettings("WebApiUrl");
+            string webApiUrl = Utils.ReadAppConfig("WebApiUrl");
             if (!string.IsNullOrWhiteSpace(webApiUrl))
                 Config.WebApiUrl = webApiUrl.Trim();
 

@@ -85,7 +85,7 @@ namespace pelsaTia.Share
                 {
                     writer.Write((byte)FileStage);
                     writer.Write(FileTransferId);
-                    if ((byte)FileStage == 0)
+                    if (FileStage == FileTransferStage.Meta)
                     {
                         writer.Write(FileName ?? string.Empty);
                         writer.Write(FileSize);
@@ -184,7 +184,7 @@ namespace pelsaTia.Share
                 {
                     FileStage = (FileTransferStage)reader.ReadByte();
                     FileTransferId = reader.ReadInt32();
-                    if ((byte)FileStage == 0)
+                    if (FileStage == FileTransferStage.Meta)
                     {
                         FileName = reader.ReadString();
                         FileSize = reader.ReadInt64();

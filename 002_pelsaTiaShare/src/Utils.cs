@@ -145,7 +145,7 @@ namespace pelsaTia.Share
             catch { /* 只读/锁 → 容错写入 */ }
         }
 
-        public static string ReadAppSettings(string key)
+        public static string ReadAppConfig(string key)
         {
             var dict = LoadJsonDict(ConfigFilePath);
             return dict != null && dict.TryGetValue(key, out var val) ? val : null;

@@ -62,7 +62,7 @@ namespace pelsaTia.Host.Core
             public volatile bool Approved;
             public volatile bool Closed;
             /// <summary>最近一次推流参数（整包替换，读取时不会看到半新半旧的值）</summary>
-            public volatile UdpPackage Stream = UdpPackage.CreateStreamModeConfig(0, 0, DEFAULT_FPS, DEFAULT_QUALITY);
+            public volatile UdpPackage StreamConfig = UdpPackage.CreateStreamModeConfig(0, 0, DEFAULT_FPS, DEFAULT_QUALITY);
             /// <summary>正在接收的文件，只在轮询线程上访问</summary>
             public readonly Dictionary<int, FileStream> Files = new Dictionary<int, FileStream>();
             /// <summary>元数据一步成功（文件已打开或文件夹已建立）的传输，只有它们在完成时确认</summary>
@@ -276,7 +276,7 @@ namespace pelsaTia.Host.Core
                             package.Deserialize(data, 0, data.Length);
                             // 控制端连上即发推流参数，确认前先记下；其余数据在获批准前一律忽略
                             if (c.Approved) HandlePackage(c, package);
-                            else if (package.Type == PackageType.StreamMode) c.Stream = package;
+                            else if (package.Type == PackageType.StreamMode) c.StreamConfig = package;
                         }
                         catch (Exception ex)
                         {
@@ -305,7 +305,7 @@ namespace pelsaTia.Host.Core
                         Win32Input.Key(p.KeyCode, p.ScanCode, p.Flags);
                     break;
                 case PackageType.StreamMode:
-                    c.Stream = p;
+                    c.StreamConfig = p;
                     break;
                 case PackageType.FileTransfer:
                     HandleFile(c, p);
@@ -380,7 +380,7 @@ namespace pelsaTia.Host.Core
             {
                 while (_running && !c.Closed)
                 {
-                    UdpPackage cfg = c.Stream;
+                    UdpPackage cfg = c.StreamConfig;
                     if (cfg.ConfigTargetWidth == 0 && cfg.ConfigTargetHeight == 0 && cfg.ConfigFrameRate == 0 && cfg.ConfigJPEGQuality == 0)
                     {
                         Thread.Sleep(50);

@@ -107,9 +107,9 @@ namespace pelsaTia.Tests
         {
             string key = "test_" + Guid.NewGuid().ToString("N");
             Utils.WriteAppConfig(key, "值");
-            Assert.Equal("值", Utils.ReadAppSettings(key));
+            Assert.Equal("值", Utils.ReadAppConfig(key));
             Utils.RemoveAppConfig(key);
-            Assert.Null(Utils.ReadAppSettings(key));
+            Assert.Null(Utils.ReadAppConfig(key));
         }
 
         [Fact]

@@ -133,7 +133,7 @@ namespace pelsaTia.Client.Common
 
         private static string? SafeRead(string key)
         {
-            try { return Utils.ReadAppSettings(key); }
+            try { return Utils.ReadAppConfig(key); }
             catch { return null; }
         }
 

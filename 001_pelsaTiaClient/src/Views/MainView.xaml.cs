@@ -98,8 +98,8 @@ namespace pelsaTia.Client.Views
                 // position in place.
                 try
                 {
-                    var savedWidth = Utils.ReadAppSettings("MainWindowWidth");
-                    var savedHeight = Utils.ReadAppSettings("MainWindowHeight");
+                    var savedWidth = Utils.ReadAppConfig("MainWindowWidth");
+                    var savedHeight = Utils.ReadAppConfig("MainWindowHeight");
                     // Both values must parse and fit the limits. If either is missing or out of
                     // range, the XAML size of 1280x800 stays.
                     if (double.TryParse(savedWidth, out var w) && double.TryParse(savedHeight, out var h)
@@ -110,8 +110,8 @@ namespace pelsaTia.Client.Views
                         Height = h;
                     }
 
-                    var savedLeft = Utils.ReadAppSettings("MainWindowLeft");
-                    var savedTop = Utils.ReadAppSettings("MainWindowTop");
+                    var savedLeft = Utils.ReadAppConfig("MainWindowLeft");
+                    var savedTop = Utils.ReadAppConfig("MainWindowTop");
                     if (double.TryParse(savedLeft, out var l) && double.TryParse(savedTop, out var t))
                     {
                         var minX = SystemParameters.VirtualScreenLeft;

@@ -2639,8 +2639,8 @@ namespace pelsaTia.Client.Views
         {
             try
             {
-                string userName = Utils.ReadAppSettings("UserName");
-                string userPwd = Utils.ReadAppSettings("UserPwd");
+                string userName = Utils.ReadAppConfig("UserName");
+                string userPwd = Utils.ReadAppConfig("UserPwd");
                 if (Utils.IsNullOrWhiteSpace(userName) || Utils.IsNullOrWhiteSpace(userPwd))
                     return;
                 string password = EncryptHelper.AESDecrypt(userPwd);

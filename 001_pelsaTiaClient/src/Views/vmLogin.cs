@@ -527,7 +527,7 @@ namespace pelsaTia.Client.Views
 
             // This must run before the focus choice below. An empty stored name focuses the name
             // box; otherwise the password box gets focus.
-            LoginUserName = Utils.ReadAppSettings("UserName");
+            LoginUserName = Utils.ReadAppConfig("UserName");
 
             #region 输入框获取焦点
 
@@ -546,7 +546,7 @@ namespace pelsaTia.Client.Views
 
             // The stored value is AES-encrypted. An empty or whitespace value is skipped, so the
             // password box stays empty.
-            string LoginPwd = Utils.ReadAppSettings("UserPwd");
+            string LoginPwd = Utils.ReadAppConfig("UserPwd");
             if (!Utils.IsNullOrWhiteSpace(LoginPwd))
             {
                 _view.LoginPwd.Password = EncryptHelper.AESDecrypt(LoginPwd);

@@ -170,7 +170,7 @@ namespace pelsaTia.Host.Core.Ipc
             }
             catch (Exception ex)
             {
-                try { Log?.Invoke(2, "IPC 断连清理异常: " + ex.Message); } catch { }
+                try { Log?.Invoke((int)IpcEvtKind.Error, "IPC 断连清理异常: " + ex.Message); } catch { }
             }
         }
 
