@@ -138,8 +138,7 @@ namespace pelsaTia.Client.ApiService
             {
                 try
                 {
-                    var obj = Newtonsoft.Json.Linq.JObject.FromObject(res.Data);
-                    r.Data = obj.ToObject<T>();
+                    r.Data = Newtonsoft.Json.Linq.JObject.FromObject(res.Data).ToObject<T>();
                 }
                 catch (Exception ex) { r.Code = 500; r.Msg = "响应格式异常：" + ex.Message; }
             }

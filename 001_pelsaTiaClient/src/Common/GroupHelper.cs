@@ -185,8 +185,7 @@ namespace pelsaTia.Client.Common
                         GroupName = g.GroupName
                     };
                     //按分组指定顺序保存
-                    var orderedIps = g.AssignedIpOrder;
-                    foreach (string ip in orderedIps)
+                    foreach (string ip in g.AssignedIpOrder)
                         dto.listIp.Add(ip);
 
                     root.groups.Add(dto);

@@ -114,25 +114,25 @@ namespace pelsaTia.Client.Common
                             var newToken = jo["accessToken"] ?? jo["AccessToken"];
                             var newRefresh = jo["refreshToken"] ?? jo["RefreshToken"];
                             // 提取管理员标记
-                            var jt = jo["user"] ?? jo["User"];
-                            var ib = jo["isAdmin"] ?? jo["IsAdmin"];
+                            var userObj = jo["user"] ?? jo["User"];
+                            var adminObj = jo["isAdmin"] ?? jo["IsAdmin"];
                             // This runs before the token check below, so IsAdmin can change even
                             // when the refresh then returns false.
-                            if (ib != null && ib.Type != JTokenType.Null)
+                            if (adminObj != null && adminObj.Type != JTokenType.Null)
                             {
                                 // A JSON boolean prints as "True" and a JSON string may be "true".
                                 // Any other value sets IsAdmin to false.
-                                Config.IsAdmin = ib.ToString() == "True" || ib.ToString() == "true";
+                                Config.IsAdmin = adminObj.ToString() == "True" || adminObj.ToString() == "true";
                             }
 
                             // Both keys must be present. A key present with JSON null stores null.
                             if (newToken == null || newRefresh == null) return false;
                             Config.Token = newToken.Type == JTokenType.Null ? null : newToken.ToString();
                             Config.RefreshToken = newRefresh.Type == JTokenType.Null ? null : newRefresh.ToString();
-                            if (jt != null && jt.Type != JTokenType.Null)
+                            if (userObj != null && userObj.Type != JTokenType.Null)
                             {
                                 // If the user fails to parse, the previous LoginUser is kept.
-                                try { var u = jt.ToObject<User>(); if (u != null) Config.LoginUser = u; } catch { }
+                                try { var u = userObj.ToObject<User>(); if (u != null) Config.LoginUser = u; } catch { }
                             }
                             System.Threading.Interlocked.Increment(ref _refreshSeq);
                             return true;

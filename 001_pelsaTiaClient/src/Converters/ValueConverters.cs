@@ -93,7 +93,7 @@ namespace pelsaTia.Client.Converters
     /// <summary>
     /// 登录/注册 按钮显示转换器：文字为空或"登录/注册"时显示登录/注册面板，否则显示倒计时
     /// </summary>
-    public class LoginShowConver : IValueConverter
+    public class LoginShowConverter : IValueConverter
     {
         /// <summary>
         /// A parameter of "True" asks for the login panel's visibility; anything else, or none,
@@ -108,12 +108,12 @@ namespace pelsaTia.Client.Converters
                 isLoginPanel = isLogin;
             }
 
-            bool isLoginState = value == null || string.IsNullOrWhiteSpace(value.ToString()) || value.ToString() == "登录/注册";
+            bool isLoggedOut = value == null || string.IsNullOrWhiteSpace(value.ToString()) || value.ToString() == "登录/注册";
 
             if (isLoginPanel)
-                return isLoginState ? Visibility.Visible : Visibility.Collapsed;
+                return isLoggedOut ? Visibility.Visible : Visibility.Collapsed;
             else
-                return isLoginState ? Visibility.Collapsed : Visibility.Visible;
+                return isLoggedOut ? Visibility.Collapsed : Visibility.Visible;
         }
 
         object IValueConverter.ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

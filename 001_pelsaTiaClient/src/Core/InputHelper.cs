@@ -58,7 +58,7 @@ namespace pelsaTia.Client.Core
         }
 
         /// <summary>
-        /// 判断是否为扩展按键（需要设置KeyEventF_ExtendedKey标志）
+        /// 判断是否为扩展按键（需要设置KEYEVENTF_EXTENDEDKEY标志）
         /// </summary>
         public static bool IsExtendedKey(Key key)
         {

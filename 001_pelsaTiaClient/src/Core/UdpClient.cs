@@ -92,7 +92,7 @@ namespace pelsaTia.Client.Core
             {
                 // Returning here keeps StartDiscoveryWorking from running with a null socket. The
                 // retry timer calls it once a bind succeeds.
-                WaitBindDiscoverySelfHeal(58887);
+                StartDiscoveryBindRetry(58887);
                 return;
             }
             StartDiscoveryWorking();
@@ -196,7 +196,7 @@ namespace pelsaTia.Client.Core
             return null;
         }
 
-        private void WaitBindDiscoverySelfHeal(int port)
+        private void StartDiscoveryBindRetry(int port)
         {
             // Only one retry timer may exist at a time.
             if (_discoveryRetryTimer != null) return;
@@ -614,8 +614,7 @@ namespace pelsaTia.Client.Core
 
             try
             {
-                var package = UdpPackage.CreateMouseEvent(action, button, x, y, wheelDelta);
-                byte[] data = package.Serialize();
+                byte[] data = UdpPackage.CreateMouseEvent(action, button, x, y, wheelDelta).Serialize();
 
                 lock (_lock)
                 {
@@ -679,8 +678,7 @@ namespace pelsaTia.Client.Core
         {
             try
             {
-                var package = UdpPackage.CreateMouseEvent(action, button, x, y, wheelDelta);
-                return package.Serialize();
+                return UdpPackage.CreateMouseEvent(action, button, x, y, wheelDelta).Serialize();
             }
             catch
             {
@@ -692,8 +690,7 @@ namespace pelsaTia.Client.Core
         {
             try
             {
-                var package = UdpPackage.CreateKeyboardEvent(action, keyCode, scanCode, flags, text);
-                return package.Serialize();
+                return UdpPackage.CreateKeyboardEvent(action, keyCode, scanCode, flags, text).Serialize();
             }
             catch
             {
@@ -742,8 +739,7 @@ namespace pelsaTia.Client.Core
 
             try
             {
-                var package = UdpPackage.CreateKeyboardEvent(action, keyCode, scanCode, flags, text);
-                byte[] data = package.Serialize();
+                byte[] data = UdpPackage.CreateKeyboardEvent(action, keyCode, scanCode, flags, text).Serialize();
 
                 lock (_lock)
                 {
@@ -770,8 +766,7 @@ namespace pelsaTia.Client.Core
 
             try
             {
-                var package = UdpPackage.CreateStreamModeConfig(targetWidth, targetHeight, frameRate, jpegQuality);
-                byte[] data = package.Serialize();
+                byte[] data = UdpPackage.CreateStreamModeConfig(targetWidth, targetHeight, frameRate, jpegQuality).Serialize();
 
                 lock (_lock)
                 {
@@ -806,8 +801,7 @@ namespace pelsaTia.Client.Core
 
             try
             {
-                var package = UdpPackage.CreatePowerControlRequest(action);
-                byte[] data = package.Serialize();
+                byte[] data = UdpPackage.CreatePowerControlRequest(action).Serialize();
 
                 lock (_lock)
                 {
@@ -834,8 +828,7 @@ namespace pelsaTia.Client.Core
 
             try
             {
-                var package = UdpPackage.CreateClipboard(text);
-                byte[] data = package.Serialize();
+                byte[] data = UdpPackage.CreateClipboard(text).Serialize();
 
                 lock (_lock)
                 {
