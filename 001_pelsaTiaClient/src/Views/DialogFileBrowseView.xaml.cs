@@ -54,10 +54,9 @@ namespace pelsaTia.Client.Views
 
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            string fullPath;
             // The window stays open when Confirm rejects the input. The chosen path is kept in the
             // view model's SelectedPath.
-            if (_vm != null && _vm.Confirm(out fullPath))
+            if (_vm != null && _vm.Confirm(out _))
             {
                 Close();
             }

@@ -34,7 +34,7 @@ namespace pelsaTia.Client.Views
             }
         }
 
-        private void LoginPwd_KeyDown(object sender, KeyEventArgs e)
+        private void Login_KeyDown(object sender, KeyEventArgs e)
         {
             // Return in either the user name box or the password box signs in.
             if (e.Key == Key.Return) vm.ExeLogin(false);

@@ -92,7 +92,7 @@ namespace pelsaTia.Client.Views
 
             // 恢复上次的窗口尺寸(没记过就用 XAML 里的默认). 尺寸必须在最小尺寸与虚拟屏幕范围之间,
             // 位置超出屏幕范围(至少要露出一部分标题栏)时不恢复.
-            Loaded += (s3, _) =>
+            Loaded += (s, _) =>
             {
                 // A failure reading the settings leaves the XAML size and the CenterScreen
                 // position in place.
@@ -164,8 +164,8 @@ namespace pelsaTia.Client.Views
                 // The login state is refreshed before the modal dialog, so the window already
                 // shows logged-out while the dialog is open.
                 _vm.UpdateLoginState(); // 立即刷新登录状态UI
-                var dpop = new DialogErrorView(msg, HintType.Warning) { Owner = this };
-                dpop.ShowDialog();
+                var dlg = new DialogErrorView(msg, HintType.Warning) { Owner = this };
+                dlg.ShowDialog();
 
                 // 被踢下线后立即打开登录界面
                 OpenLoginView("tabLogin");
@@ -264,8 +264,7 @@ namespace pelsaTia.Client.Views
             if (_vm == null) return;
 
             // 整个菜单是勾选式的: 自动排列 / 1 ~ 10 列只有一个被选中.
-            object tag = mi.Tag;
-            if (tag is int col1to10 && col1to10 >= 1 && col1to10 <= 10)
+            if (mi.Tag is int col1to10 && col1to10 >= 1 && col1to10 <= 10)
             {
                 _vm.IsAutoArrange = false;
                 _vm.ArrangeColumns = col1to10;
@@ -354,21 +353,21 @@ namespace pelsaTia.Client.Views
                 var vm = DataContext as vmMain;
                 if (vm != null)
                 {
-                    vm.rightClickedGroup = null;
+                    vm.clickedParentGroup = null;
                     if (item.DataContext is ServerInfo)
                     {
                         // A source group is recorded only for server nodes. For group nodes
-                        // rightClickedGroup stays null.
-                        vm.rightClickedGroup = FindParentGroup(item);
+                        // clickedParentGroup stays null.
+                        vm.clickedParentGroup = FindParentGroup(item);
                     }
                 }
 
                 // 多选逻辑:
                 // 右键命中在 multi 里 → 保留 multi, 供菜单命中
                 // 右键命中在 multi 外 → 清空 multi, 让菜单仍作用于右键那一项(单选体验)
-                if (item.DataContext is ServerInfo right)
+                if (item.DataContext is ServerInfo clickedServer)
                 {
-                    if (!IsInMultiSel(right)) ClearMultiSel();
+                    if (!IsInMultiSel(clickedServer)) ClearMultiSel();
                 }
                 else
                 {
@@ -397,9 +396,9 @@ namespace pelsaTia.Client.Views
                 // "所有电脑"底下的服务器只有离线时才允许删除
                 bool canDelete = false;
                 // With no known parent group, delete stays hidden.
-                if (vm.rightClickedGroup != null)
+                if (vm.clickedParentGroup != null)
                 {
-                    if (vm.rightClickedGroup.GroupName == "所有电脑")
+                    if (vm.clickedParentGroup.GroupName == "所有电脑")
                         canDelete = !server.IsOnline;
                     else
                         canDelete = true;
@@ -570,7 +569,7 @@ namespace pelsaTia.Client.Views
             target.AddAssignedIp(server.Ip);
 
             // 从来源组（按下或右键设备时记录）移出；"所有电脑"不参与移除，从那里拖出即复制
-            var source = (DataContext as vmMain)?.rightClickedGroup;
+            var source = (DataContext as vmMain)?.clickedParentGroup;
             if (source != null && source != target && source.GroupName != "所有电脑" && source.Devices.Remove(server))
                 source.RemoveAssignedIp(server.Ip);
         }
@@ -614,7 +613,7 @@ namespace pelsaTia.Client.Views
             {
                 // "默认"组(所有电脑)不参与拖拽起始, 保持固定置顶.
                 _draggedGroup = grp;
-                if (vm != null) vm.rightClickedGroup = null;
+                if (vm != null) vm.clickedParentGroup = null;
                 // 组不参与 Ctrl 多选, 不改动 _multiSelContainers.
             }
             else if (tvi.DataContext is ServerInfo server)
@@ -622,7 +621,7 @@ namespace pelsaTia.Client.Views
                 _draggedServer = server;
 
                 // 记录来源组
-                if (vm != null) vm.rightClickedGroup = FindParentGroup(tvi);
+                if (vm != null) vm.clickedParentGroup = FindParentGroup(tvi);
 
                 // Ctrl toggles membership. Without Ctrl, any earlier multi-selection is dropped.
                 if (ctrl)
@@ -742,9 +741,9 @@ namespace pelsaTia.Client.Views
             // formats.
             if (dropMulti != null && dropMulti.Count > 0)
             {
-                if (targetTvi.DataContext is ServerGroup drpGrp2 && drpGrp2.GroupName != "所有电脑")
+                if (targetTvi.DataContext is ServerGroup dropGroup && dropGroup.GroupName != "所有电脑")
                 {
-                    MoveServersIntoGroup(drpGrp2, dropMulti);
+                    MoveServersIntoGroup(dropGroup, dropMulti);
                     e.Handled = true;
                     return;
                 }
@@ -762,7 +761,7 @@ namespace pelsaTia.Client.Views
                     if (realTargetGrp == null || realTargetGrp.GroupName == "所有电脑") return;
 
                     // 被拖设备的来源组(按下鼠标时记录), 再查目标设备在目标组里的序号
-                    ServerGroup realSourceGrp = vm.rightClickedGroup;
+                    ServerGroup realSourceGrp = vm.clickedParentGroup;
                     if (realSourceGrp == null) return;
 
                     // A drop target that is not in its parent group's list leaves everything
@@ -882,8 +881,7 @@ namespace pelsaTia.Client.Views
         /// <summary>本端焦点是否在文本输入控件上(TextBox 或 PasswordBox).</summary>
         private static bool IsLocalTextInputFocused()
         {
-            var focused = Keyboard.FocusedElement;
-            if (focused is DependencyObject d)
+            if (Keyboard.FocusedElement is DependencyObject d)
             {
                 return d is System.Windows.Controls.Primitives.TextBoxBase || d is System.Windows.Controls.PasswordBox;
             }

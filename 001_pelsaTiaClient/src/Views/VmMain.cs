@@ -171,7 +171,7 @@ namespace pelsaTia.Client.Views
         /// </summary>
         public void PasteFileToPeer(uint peerId, Window owner)
         {
-            _pasteDialogOwner = owner ?? Application.Current.MainWindow;;
+            _pasteDialogOwner = owner ?? Application.Current.MainWindow;
             if (_fileTransferring)
             {
                 Status = "已有文件正在传输，请稍候";
@@ -211,7 +211,7 @@ namespace pelsaTia.Client.Views
         private void PasteFileToAll()
         {
             if (!EnsureVip()) return;
-            _pasteDialogOwner = Application.Current.MainWindow;;
+            _pasteDialogOwner = Application.Current.MainWindow;
             if (_fileTransferring)
             {
                 Status = "已有文件正在传输，请稍候";
@@ -251,10 +251,10 @@ namespace pelsaTia.Client.Views
             }
             // 弹出文件浏览对话框，允许用户选择目标目录
             ScreenSession firstTarget = allSessions[0];
-            vmDialogFileBrowse vmFb = new vmDialogFileBrowse(_udpClient, firstTarget.PeerId, Path.GetFileName(filePaths[0]));;
-            DialogFileBrowseView dlgFb = new DialogFileBrowseView();;
+            vmDialogFileBrowse vmFb = new vmDialogFileBrowse(_udpClient, firstTarget.PeerId, Path.GetFileName(filePaths[0]));
+            DialogFileBrowseView dlgFb = new DialogFileBrowseView();
             dlgFb.DataContext = vmFb;
-            dlgFb.Owner = Application.Current.MainWindow;;
+            dlgFb.Owner = Application.Current.MainWindow;
             dlgFb.ShowDialog();
             // Cancel is judged by SelectedPath being empty, while the destination passed on is
             // CurrentPath.
@@ -281,7 +281,7 @@ namespace pelsaTia.Client.Views
             _lastReportUserName = null;
             UpdateLoginState();
             cmdLogout.RaiseCanExecuteChanged();
-            cmdRecharge.RaiseCanExecuteChanged();;
+            cmdRecharge.RaiseCanExecuteChanged();
         }
         private void Recharge()
         {
@@ -421,15 +421,15 @@ namespace pelsaTia.Client.Views
             int scalingWidth = (int)Math.Max(CellWidth, 64);
             int scalingHeight = (int)Math.Max(ImageHeight, 36);
             // 原始分辨率通道：服务端实际屏幕分辨率
-            int maxWidth = session.ServerScreenWidth > 0 ? session.ServerScreenWidth : 1920;
-            int maxHeight = session.ServerScreenHeight > 0 ? session.ServerScreenHeight : 1080;
+            int nativeWidth = session.ServerScreenWidth > 0 ? session.ServerScreenWidth : 1920;
+            int nativeHeight = session.ServerScreenHeight > 0 ? session.ServerScreenHeight : 1080;
             // 重要：当 列数<=1 或 控件比服务端原始分辨率还大时，必须走
             //   原始分辨率通道（scalingWidth=0, scalingHeight=0），
             // 否则被控端会把内容"压"成更小的一份，看到的视图就不是原始缩放下的视图（看起来像被压缩过一样）。
             bool useNative = ArrangeColumns <= 1
                 || Sessions.Count <= 1
-                || scalingWidth >= maxWidth
-                || scalingHeight >= maxHeight;
+                || scalingWidth >= nativeWidth
+                || scalingHeight >= nativeHeight;
             int reqW = useNative ? 0 : scalingWidth;
             int reqH = useNative ? 0 : scalingHeight;
             // 配置未变化时跳过发送（避免窗口"小幅变化触发重缩放"这种高频无效请求）
@@ -439,7 +439,7 @@ namespace pelsaTia.Client.Views
             _lastPeerConfig[peerId] = configKey;
             if (useNative)
             {
-                Console.WriteLine($"peerId={peerId} 发送原始分辨率 {maxWidth}x{maxHeight}, fps={fps}, quality={quality}");
+                Console.WriteLine($"peerId={peerId} 发送原始分辨率 {nativeWidth}x{nativeHeight}, fps={fps}, quality={quality}");
                 _udpClient.SendStreamModeConfig(peerId, 0, 0, fps, quality);
             }
             else
@@ -836,7 +836,7 @@ namespace pelsaTia.Client.Views
             }
         }
         private object _selectedItem;
-        public ServerGroup rightClickedGroup { get; set; }
+        public ServerGroup clickedParentGroup { get; set; }
         public ObservableCollection<ScreenSession> Sessions { get; set; }
         /// <summary>
         /// The setter notifies the size properties, but the values change only when RecalcCellSize
@@ -985,7 +985,7 @@ namespace pelsaTia.Client.Views
             // New groups go to index 1, so "所有电脑" stays at index 0. OnServerDiscovered and
             // ReportOnlineAsync read that group as the first entry.
             vmDialogEdit vm = new vmDialogEdit { txtTitle = "添加分组", txtContent = "" };
-            var dlg = new DialogEditView { DataContext = vm, Owner = Application.Current.MainWindow };;
+            var dlg = new DialogEditView { DataContext = vm, Owner = Application.Current.MainWindow };
             vm.Close += () => dlg.Close();
             dlg.ShowDialog();
             if (vm.Result == "OK" && !string.IsNullOrWhiteSpace(vm.txtContent))
@@ -1020,7 +1020,7 @@ namespace pelsaTia.Client.Views
         private void Wake()
         {
             if (!EnsureVip()) return;
-            ServerInfo server = selectedItem as ServerInfo;;
+            ServerInfo server = selectedItem as ServerInfo;
             if (server == null) return;
             if (string.IsNullOrWhiteSpace(server.Mac))
             {
@@ -1149,7 +1149,7 @@ namespace pelsaTia.Client.Views
         }
         private void EditGroup()
         {
-            ServerGroup g = selectedItem as ServerGroup;;
+            ServerGroup g = selectedItem as ServerGroup;
             if (g == null) return;
             vmDialogEdit vm = new vmDialogEdit { txtTitle = "编辑组名", txtContent = g.GroupName };
             var dlg = new DialogEditView { DataContext = vm, Owner = Application.Current.MainWindow };
@@ -1168,7 +1168,7 @@ namespace pelsaTia.Client.Views
         private void Delete()
         {
             // 多选批量删除
-            ServerInfo server = selectedItem as ServerInfo;;
+            ServerInfo server = selectedItem as ServerInfo;
             if (server != null)
             {
                 var mainWin = Application.Current.MainWindow as MainView;
@@ -1191,13 +1191,13 @@ namespace pelsaTia.Client.Views
                 DeleteGroup(gp);
         }
         /// <summary>
-        /// Depends on rightClickedGroup. In "所有电脑" only offline machines are deleted, and they are
+        /// Depends on clickedParentGroup. In "所有电脑" only offline machines are deleted, and they are
         /// removed from every group. Elsewhere only that group's entry is removed.
         /// </summary>
         private void DeleteServer(ServerInfo server)
         {
             if (server == null) return;
-            ServerGroup group = rightClickedGroup;
+            ServerGroup group = clickedParentGroup;
             if (group == null) return;
             if (group.GroupName == "所有电脑")
             {
@@ -1271,7 +1271,7 @@ namespace pelsaTia.Client.Views
         /// </summary>
         public void Connect()
         {
-            ServerInfo server = selectedItem as ServerInfo;;
+            ServerInfo server = selectedItem as ServerInfo;
             if (server == null) return;
             if (server.IsConnected) return;
             // Local addresses are refused unless the server setting loaded at start allows them.
@@ -1291,8 +1291,8 @@ namespace pelsaTia.Client.Views
             string remark = null;
             foreach (ServerGroup g in obsServerGroup)
             {
-                var gs = g.Devices.FirstOrDefault(d => d.Ip == ip);
-                if (gs != null) { remark = gs.Remark; break; }
+                var device = g.Devices.FirstOrDefault(d => d.Ip == ip);
+                if (device != null) { remark = device.Remark; break; }
             }
             foreach (ScreenSession s in Sessions)
             {
@@ -1375,7 +1375,7 @@ namespace pelsaTia.Client.Views
         /// </summary>
         private void ConnectGroup()
         {
-            ServerGroup group = selectedItem as ServerGroup;;
+            ServerGroup group = selectedItem as ServerGroup;
             if (group == null) return;
             int limit = ConnectionLimit;
             int used = LiveSessions.Count();
@@ -1439,8 +1439,7 @@ namespace pelsaTia.Client.Views
             {
                 if (!Clipboard.ContainsFileDropList())
                     return false;
-                var files = Clipboard.GetFileDropList();
-                return files.Count > 0;
+                return Clipboard.GetFileDropList().Count > 0;
             }
             catch
             {
@@ -1488,10 +1487,10 @@ namespace pelsaTia.Client.Views
         {
             if (!File.Exists(filePath))
                 return;
-            vmDialogFileBrowse vm = new vmDialogFileBrowse(_udpClient, peerId, Path.GetFileName(filePath));;
-            var dlg = new DialogFileBrowseView();;
+            vmDialogFileBrowse vm = new vmDialogFileBrowse(_udpClient, peerId, Path.GetFileName(filePath));
+            var dlg = new DialogFileBrowseView();
             dlg.DataContext = vm;
-            dlg.Owner = Application.Current.MainWindow;;
+            dlg.Owner = Application.Current.MainWindow;
             dlg.ShowDialog();
             if (string.IsNullOrEmpty(vm.SelectedPath))
             {
@@ -1545,17 +1544,17 @@ namespace pelsaTia.Client.Views
         {
             if (!File.Exists(filePath))
                 return;
-            FileInfo fi = new FileInfo(filePath);;
+            FileInfo fi = new FileInfo(filePath);
             _fileTransferring = true;
             int transferId = Interlocked.Increment(ref _fileTransferId);
-            string fileName = Path.GetFileName(filePath);;
+            string fileName = Path.GetFileName(filePath);
             long fileSize = fi.Length;
             Status = $"开始传输文件: {fileName} ({Utils.FormatByteSize(fileSize)})";
-            vmDialogProgress vm = new vmDialogProgress();;
+            vmDialogProgress vm = new vmDialogProgress();
             vm.Title = "文件传输";
             vm.Message = $"正在传输: {fileName}";
-            vm.Detail = FormatFileProgress(0, fileSize);;
-            var cts = new CancellationTokenSource();;
+            vm.Detail = FormatFileProgress(0, fileSize);
+            var cts = new CancellationTokenSource();
             vm.OnCancel += () => cts.Cancel();
             Task transferTask = Task.Run(() =>
             {
@@ -1604,7 +1603,7 @@ namespace pelsaTia.Client.Views
                             DateTime now = DateTime.UtcNow;
                             if ((now - lastUpdate).TotalMilliseconds >= 100 || totalSent >= fileSize)
                             {
-                                double percent = fileSize > 0 ? (totalSent * 100.0 / fileSize) : 100.0;;
+                                double percent = fileSize > 0 ? (totalSent * 100.0 / fileSize) : 100.0;
                                 vm.UpdateProgress(percent, FormatFileProgress(totalSent, fileSize));
                                 lastUpdate = now;
                             }
@@ -1643,9 +1642,9 @@ namespace pelsaTia.Client.Views
             }, cts.Token);
             Application.Current.Dispatcher.Invoke(() =>
             {
-                DialogProgressView dlg = new DialogProgressView();;
+                DialogProgressView dlg = new DialogProgressView();
                 dlg.DataContext = vm;
-                dlg.Owner = _pasteDialogOwner;;
+                dlg.Owner = _pasteDialogOwner;
                 vm.Close += () => dlg.Close();
                 dlg.ShowDialog();
             });
@@ -1712,8 +1711,8 @@ namespace pelsaTia.Client.Views
                                 FileTransferItem item = items[i];
                                 // Zero-based position of this send across all targets, used in the
                                 // overall progress text.
-                                int slot = Interlocked.Increment(ref counters.Done) - 1;;
-                                string itemLabel = item.IsDirectory ? item.RelPath.TrimEnd('/') : item.RelPath;;
+                                int slot = Interlocked.Increment(ref counters.Started) - 1;
+                                string itemLabel = item.IsDirectory ? item.RelPath.TrimEnd('/') : item.RelPath;
                                 batchVm.SetItemProgress(windowIndex, (i * 100.0 / itemCount), "传输中 " + itemLabel);
                                 batchVm.UpdateOverall($"{slot} / {total} ｜ 成功 {counters.Success}  失败 {counters.Fail}");
                                 int transferId = Interlocked.Increment(ref _fileTransferId);
@@ -1779,11 +1778,11 @@ namespace pelsaTia.Client.Views
             _fileTransferring = true;
             int total = items.Count;
             Status = $"开始向被控端传输 {total} 个文件/文件夹";
-            vmDialogProgress vm = new vmDialogProgress();;
+            vmDialogProgress vm = new vmDialogProgress();
             vm.Title = "文件传输";
             vm.Message = $"正在传输 {total} 个条目";
             vm.Detail = $"0 / {total} ｜ 成功 0  失败 0";
-            var cts = new CancellationTokenSource();;
+            var cts = new CancellationTokenSource();
             vm.OnCancel += () => cts.Cancel();
             Task transferTask = Task.Run(() =>
             {
@@ -1795,7 +1794,7 @@ namespace pelsaTia.Client.Views
                     {
                         if (cts.Token.IsCancellationRequested) break;
                         FileTransferItem item = items[i];
-                        string itemLabel = item.IsDirectory ? item.RelPath.TrimEnd('/') : item.RelPath;;
+                        string itemLabel = item.IsDirectory ? item.RelPath.TrimEnd('/') : item.RelPath;
                         vm.UpdateMessage($"正在传输 {itemLabel}（{i + 1}/{total}）");
                         vm.UpdateProgress((i * 100.0 / total), $"{i} / {total} ｜ 成功 {counters.Success}  失败 {counters.Fail}");
                         int transferId = Interlocked.Increment(ref _fileTransferId);
@@ -1822,15 +1821,15 @@ namespace pelsaTia.Client.Views
             }, cts.Token);
             Application.Current.Dispatcher.Invoke(() =>
             {
-                DialogProgressView dlg = new DialogProgressView();;
+                DialogProgressView dlg = new DialogProgressView();
                 dlg.DataContext = vm;
-                dlg.Owner = _pasteDialogOwner;;
+                dlg.Owner = _pasteDialogOwner;
                 vm.Close += () => dlg.Close();
                 dlg.ShowDialog();
             });
             WaitForTransferTask(transferTask);
         }
-        private class TransferCounters { public int Success; public int Fail; public int Done; }
+        private class TransferCounters { public int Success; public int Fail; public int Started; }
         /// <summary>
         /// Adds the directory entry before its contents. Paths use '/', and directory entries end
         /// with '/'. Example: folder b holding x.txt and sub-folder c gives "b/", "b/x.txt",
@@ -1838,7 +1837,7 @@ namespace pelsaTia.Client.Views
         /// </summary>
         private static void CollectDirectoryItems(string dir, string relDir, List<FileTransferItem> items)
         {
-            string currentRel = string.IsNullOrEmpty(relDir) ? Path.GetFileName(dir) : relDir + "/" + Path.GetFileName(dir);;
+            string currentRel = string.IsNullOrEmpty(relDir) ? Path.GetFileName(dir) : relDir + "/" + Path.GetFileName(dir);
             items.Add(new FileTransferItem { IsDirectory = true, RelPath = currentRel + "/", FullPath = dir, Size = 0 });
             try
             {
@@ -1859,11 +1858,11 @@ namespace pelsaTia.Client.Views
         /// path it adds exactly one success or one failure. Empty files and directories skip the
         /// read loop and go straight to the complete packet.
         /// </summary>
-        private bool SendFileToPeer(uint peerId, int transferId, string filePath, long fileSize, string fileName, FileSaveTarget target, string savePath, byte[] buffer, vmDialogProgress vm, CancellationToken token, int index, int total, TransferCounters counters)
+        private bool SendFileToPeer(uint peerId, int transferId, string filePath, long fileSize, string relPath, FileSaveTarget target, string savePath, byte[] buffer, vmDialogProgress vm, CancellationToken token, int index, int total, TransferCounters counters)
         {
             try
             {
-                var metaPkg = UdpPackage.CreateFileMeta(transferId, fileName, fileSize, target, savePath);
+                var metaPkg = UdpPackage.CreateFileMeta(transferId, relPath, fileSize, target, savePath);
                 if (!_udpClient.SendFilePackage(peerId, metaPkg, true))
                 {
                     Interlocked.Increment(ref counters.Fail);
@@ -1947,7 +1946,7 @@ namespace pelsaTia.Client.Views
         }
         private static byte[] Take(byte[] src, int count)
         {
-            byte[] r = new byte[count];;
+            byte[] r = new byte[count];
             Array.Copy(src, r, count);
             return r;
         }
@@ -2018,15 +2017,13 @@ namespace pelsaTia.Client.Views
             if (ic == null) return true;
             FrameworkElement container = ic.ItemContainerGenerator.ContainerFromItem(session) as FrameworkElement;
             if (container == null) return true;
-            GeneralTransform t = container.TransformToVisual(sv);;
-            Point pos = t.Transform(new Point(0, 0));;
-            Point size = t.Transform(new Point(container.ActualWidth, container.ActualHeight));;
-            double viewportW = sv.ViewportWidth;;
-            double viewportH = sv.ViewportHeight;;
+            GeneralTransform t = container.TransformToVisual(sv);
+            Point topLeft = t.Transform(new Point(0, 0));
+            Point bottomRight = t.Transform(new Point(container.ActualWidth, container.ActualHeight));
             // Intersection test in scroll-viewer coordinates using the top-left and bottom-right
             // corners. Example: a card at y = -250 with bottom at -40 is hidden; one with bottom
             // at 10 is visible.
-            return size.X > 0 && pos.X < viewportW && size.Y > 0 && pos.Y < viewportH;
+            return bottomRight.X > 0 && topLeft.X < sv.ViewportWidth && bottomRight.Y > 0 && topLeft.Y < sv.ViewportHeight;
         }
         /// <summary>
         /// Standalone peers always count as visible. During dispatcher shutdown nothing counts as
@@ -2128,8 +2125,7 @@ namespace pelsaTia.Client.Views
                 // shown FPS.
                 if (nowMs - session.LastFpsUpdate >= 1000)
                 {
-                    long actualFps = Interlocked.Exchange(ref session.FrameCount, 0);
-                    session.Fps = (int)actualFps;
+                    session.Fps = (int)Interlocked.Exchange(ref session.FrameCount, 0);
                     session.LastFpsUpdate = nowMs;
                 }
             }
@@ -2187,12 +2183,12 @@ namespace pelsaTia.Client.Views
             if (!AllowRemoteLocalhost && IsLocalhost(ip)) return;
             Application.Current.Dispatcher.Invoke(() =>
                         {
-                            string addr = string.Format("{0}:{1}", ip, port); ServerGroup group = obsServerGroup.FirstOrDefault();;
+                            string addr = string.Format("{0}:{1}", ip, port); ServerGroup group = obsServerGroup.FirstOrDefault();
                             if (group == null) return;
-                            ServerInfo server = group.Devices.FirstOrDefault(d => d.Ip == ip);;
+                            ServerInfo server = group.Devices.FirstOrDefault(d => d.Ip == ip);
                             if (server == null)
                             {
-                                server = new ServerInfo { Ip = ip, Port = port, Mac = mac, IsOnline = true };;
+                                server = new ServerInfo { Ip = ip, Port = port, Mac = mac, IsOnline = true };
                                 group.Devices.Add(server);
                                 group.AddAssignedIp(ip);
                             }
@@ -2229,8 +2225,8 @@ namespace pelsaTia.Client.Views
                                     int insertIdx = 0;
                                     for (int i = 0; i < g.Devices.Count; i++)
                                     {
-                                        int di = g.AssignedIpOrder.IndexOf(g.Devices[i].Ip);
-                                        if (di < 0 || di >= selfOrder) break;
+                                        int deviceOrder = g.AssignedIpOrder.IndexOf(g.Devices[i].Ip);
+                                        if (deviceOrder < 0 || deviceOrder >= selfOrder) break;
                                         insertIdx = i + 1;
                                     }
                                     g.Devices.Insert(insertIdx, server);
@@ -2518,7 +2514,7 @@ namespace pelsaTia.Client.Views
             cmdDisconnectWall = new RelayCommand(DisconnectAllWall, () => Sessions.Any(s => s.IsConnected), false);
             cmdEditGroup = new RelayCommand(EditGroup, () => selectedItem is ServerGroup g && g.GroupName != "所有电脑", false);
             cmdRemark = new RelayCommand(EditRemark, () => selectedItem is ServerInfo, false);
-            cmdDelete = new RelayCommand(Delete, () => { if (selectedItem is ServerInfo s) return rightClickedGroup != null && (rightClickedGroup.GroupName != "所有电脑" || !s.IsOnline); if (selectedItem is ServerGroup g) return g.GroupName != "所有电脑"; return false; }, false);
+            cmdDelete = new RelayCommand(Delete, () => { if (selectedItem is ServerInfo s) return clickedParentGroup != null && (clickedParentGroup.GroupName != "所有电脑" || !s.IsOnline); if (selectedItem is ServerGroup g) return g.GroupName != "所有电脑"; return false; }, false);
             cmdWake = new RelayCommand(Wake, () => selectedItem is ServerInfo, false);
             cmdRestart = new RelayCommand(() => PowerControlSelected(PowerAction.Restart, "重启"), SelectedServerConnected, false);
             cmdLogoff = new RelayCommand(() => PowerControlSelected(PowerAction.Logoff, "注销"), SelectedServerConnected, false);
@@ -2538,7 +2534,7 @@ namespace pelsaTia.Client.Views
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         DialogErrorView dlg = new DialogErrorView("当前已是最新版本", HintType.Warning);
-                        dlg.Owner = Application.Current.MainWindow;;
+                        dlg.Owner = Application.Current.MainWindow;
                         dlg.ShowDialog();
                     }));
                 });

@@ -73,7 +73,7 @@ namespace pelsaTia.Client.Views
             set => SetValue(ShutdownCommandProperty, value);
         }
 
-        /// <summary>多开命令</summary>
+        /// <summary>打开“更多”菜单的命令</summary>
         public static readonly DependencyProperty MoreOpenCommandProperty =
             DependencyProperty.Register("MoreOpenCommand", typeof(ICommand), typeof(ucServerScreen));
         public ICommand MoreOpenCommand

@@ -206,7 +206,7 @@ namespace pelsaTia.Client.Views
             _isProcessing = true;
             cmdRegister.RaiseCanExecuteChanged();
 
-            ApiResult Result = await UserApiService.RegisterAsync(RegisterUserName, _view.RegisterPwd1.Password, RegisterYzm);
+            ApiResult Result = await UserApiService.RegisterAsync(RegisterUserName, _view.RegisterPwd.Password, RegisterYzm);
             if (Result.Code == 200)
             {
                 HandyControl.Controls.Growl.SuccessGlobal("注册成功，已登录！");
@@ -215,7 +215,7 @@ namespace pelsaTia.Client.Views
                 // never filled in again.
                 if (IsSavePwd)
                 {
-                    Utils.WriteAppConfig("UserPwd", EncryptHelper.AESEncrypt(_view.RegisterPwd1.Password.Trim()));
+                    Utils.WriteAppConfig("UserPwd", EncryptHelper.AESEncrypt(_view.RegisterPwd.Password.Trim()));
                 }
                 else
                 {
@@ -311,7 +311,7 @@ namespace pelsaTia.Client.Views
             _isProcessing = true;
             cmdModifyPwd.RaiseCanExecuteChanged();
 
-            ApiResult Result = await UserApiService.ModifyPwdAsync(ModifyPwdUserName, _view.ModifyPwd0.Password, _view.ModifyPwd1.Password);
+            ApiResult Result = await UserApiService.ModifyPwdAsync(ModifyPwdUserName, _view.ModifyOldPwd.Password, _view.ModifyNewPwd.Password);
             if (Result.Code == 200)
             {
                 HandyControl.Controls.Growl.SuccessGlobal("密码修改成功！");
@@ -339,7 +339,7 @@ namespace pelsaTia.Client.Views
             _isProcessing = true;
             cmdFindBack.RaiseCanExecuteChanged();
 
-            ApiResult Result = await UserApiService.ForgotPasswordAsync(FindBackUserName, _view.FindBackPwd1.Password, FindBackPwdYzm);
+            ApiResult Result = await UserApiService.ForgotPasswordAsync(FindBackUserName, _view.FindBackPwd.Password, FindBackPwdYzm);
             if (Result.Code == 200)
             {
                 HandyControl.Controls.Growl.SuccessGlobal("密码已找回，请登录！");
@@ -546,10 +546,10 @@ namespace pelsaTia.Client.Views
 
             // The stored value is AES-encrypted. An empty or whitespace value is skipped, so the
             // password box stays empty.
-            string LoginPwd = Utils.ReadAppConfig("UserPwd");
-            if (!Utils.IsNullOrWhiteSpace(LoginPwd))
+            string savedPwd = Utils.ReadAppConfig("UserPwd");
+            if (!Utils.IsNullOrWhiteSpace(savedPwd))
             {
-                _view.LoginPwd.Password = EncryptHelper.AESDecrypt(LoginPwd);
+                _view.LoginPwd.Password = EncryptHelper.AESDecrypt(savedPwd);
             }
             #endregion
 
@@ -569,7 +569,7 @@ namespace pelsaTia.Client.Views
             // The code must be exactly 6 characters and is checked only after phone and password
             // pass.
             string ErrMessage = "";
-            if (Utils.IsNullOrWhiteSpace(RegisterUserName) || Utils.IsNullOrWhiteSpace(_view.RegisterPwd1.Password))
+            if (Utils.IsNullOrWhiteSpace(RegisterUserName) || Utils.IsNullOrWhiteSpace(_view.RegisterPwd.Password))
             {
                 ErrMessage = "请输入要注册的手机号和密码！";
             }
@@ -577,7 +577,7 @@ namespace pelsaTia.Client.Views
             {
                 ErrMessage = "请输入正确的手机号！";
             }
-            else if (_view.RegisterPwd1.Password.Length < 6 || _view.RegisterPwd1.Password.Length > 32)
+            else if (_view.RegisterPwd.Password.Length < 6 || _view.RegisterPwd.Password.Length > 32)
             {
                 ErrMessage = "密码位数不正确！";
             }
@@ -619,7 +619,7 @@ namespace pelsaTia.Client.Views
             // The old and new passwords must both be 6 to 32 characters. A 5-character old
             // password fails even if the new one is fine.
             string ErrMessage = "";
-            if (Utils.IsNullOrWhiteSpace(ModifyPwdUserName) || Utils.IsNullOrWhiteSpace(_view.ModifyPwd0.Password) || Utils.IsNullOrWhiteSpace(_view.ModifyPwd1.Password))
+            if (Utils.IsNullOrWhiteSpace(ModifyPwdUserName) || Utils.IsNullOrWhiteSpace(_view.ModifyOldPwd.Password) || Utils.IsNullOrWhiteSpace(_view.ModifyNewPwd.Password))
             {
                 ErrMessage = "请输入要修改密码的手机号和密码！";
             }
@@ -627,8 +627,8 @@ namespace pelsaTia.Client.Views
             {
                 ErrMessage = "请输入正确的手机号！";
             }
-            else if (_view.ModifyPwd0.Password.Length < 6 || _view.ModifyPwd0.Password.Length > 32 ||
-                _view.ModifyPwd1.Password.Length < 6 || _view.ModifyPwd1.Password.Length > 32)
+            else if (_view.ModifyOldPwd.Password.Length < 6 || _view.ModifyOldPwd.Password.Length > 32 ||
+                _view.ModifyNewPwd.Password.Length < 6 || _view.ModifyNewPwd.Password.Length > 32)
             {
                 ErrMessage = "密码位数不正确！";
             }
@@ -643,7 +643,7 @@ namespace pelsaTia.Client.Views
             // Same order as sign-up: phone, then new-password length of 6 to 32, then a code of
             // exactly 6 characters.
             string ErrMessage = "";
-            if (Utils.IsNullOrWhiteSpace(FindBackUserName) || Utils.IsNullOrWhiteSpace(_view.FindBackPwd1.Password))
+            if (Utils.IsNullOrWhiteSpace(FindBackUserName) || Utils.IsNullOrWhiteSpace(_view.FindBackPwd.Password))
             {
                 ErrMessage = "请输入要找回的手机号和新密码！";
             }
@@ -651,7 +651,7 @@ namespace pelsaTia.Client.Views
             {
                 ErrMessage = "请输入正确的手机号！";
             }
-            else if (_view.FindBackPwd1.Password.Length < 6 || _view.FindBackPwd1.Password.Length > 32)
+            else if (_view.FindBackPwd.Password.Length < 6 || _view.FindBackPwd.Password.Length > 32)
             {
                 ErrMessage = "新密码位数不正确！";
             }
